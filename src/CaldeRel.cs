@@ -1,4 +1,5 @@
 using System.IdentityModel.Claims;
+using System.IdentityModel.Policy;
 using System.ServiceModel;
 using log4net;
 
