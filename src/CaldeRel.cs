@@ -1,4 +1,3 @@
-using System.IdentityModel.Claims;
 using System.IdentityModel.Policy;
 using System.ServiceModel;
 using log4net;
@@ -6,14 +5,10 @@ using log4net;
 namespace MinoTia.Tracing
 {
     using System;
-    using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
     using System.Reflection;
-    using System.Security.Principal;
     using System.Threading;
-
-    using log4net.Core;
 
     public class CaldeRel
     {
@@ -202,7 +197,7 @@ namespace MinoTia.Tracing
                 // claim with a null ClaimType throws here, and the catch below then returns
                 // "Anonymous".
                 var claimSetList = from set in authorizationContext.ClaimSets
-                                   from claim in (IEnumerable<Claim>)set
+                                   from claim in set
                                    where claim.ClaimType.Contains("WindowsDomainQualifiedName/UserName")
                                    select claim.Resource;
 
