@@ -196,23 +196,23 @@ namespace MinoTia.Tracing
                 // The query is lazy, so it is enumerated twice below, by Count and by First. A
                 // claim with a null ClaimType throws here, and the catch below then returns
                 // "Anonymous".
-                var claimSetList = from set in authorizationContext.ClaimSets
-                                   from claim in set
-                                   where claim.ClaimType.Contains("WindowsDomainQualifiedName/UserName")
-                                   select claim.Resource;
+                var windowsUserNames = from set in authorizationContext.ClaimSets
+                                       from claim in set
+                                       where claim.ClaimType.Contains("WindowsDomainQualifiedName/UserName")
+                                       select claim.Resource;
 
-                if (claimSetList==null)
+                if (windowsUserNames==null)
                 {
                     return userId;
                 }
                 
                 // The first matching Windows claim replaces the thread identity name; with no
                 // match the thread identity name is kept.
-                var claimSet = claimSetList.Count()>0 ? claimSetList.First() : null;
+                var windowsUserName = windowsUserNames.Count()>0 ? windowsUserNames.First() : null;
 
-                if (claimSet != null)
+                if (windowsUserName != null)
                 {
-                    userId = claimSet.ToString();
+                    userId = windowsUserName.ToString();
                 }
 
                 return userId;
